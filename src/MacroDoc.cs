@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Text;
+using System.Xml;
 using System.Xml.Linq;
 
 namespace QuickViewHL7
@@ -165,7 +166,7 @@ namespace QuickViewHL7
                 //
 
                 int nLoc = _sourceDoc.IndexOf("<qvm:header", StringComparison.InvariantCultureIgnoreCase);
-                if (nLoc > 0)
+                if (nLoc >= 0)
                 {
                     // Cutting the source at the header start makes the later offsets relative to
                     // the header, not to the whole document.
@@ -184,7 +185,7 @@ namespace QuickViewHL7
                             // Any parse error is caught below and becomes part of MacroStatus, so
                             // this method reports failure through its return value rather than
                             // throwing.
-                            XElement eh = XElement.Parse(hdr);
+                            XElement eh = ParseQvmBlock(hdr);
                             // A header with no child elements is treated as malformed, even if it
                             // parses as XML.
                             if (eh.HasElements)
@@ -269,10 +270,10 @@ namespace QuickViewHL7
 
             int nLoc = src.IndexOf("<qvm:includes", StringComparison.InvariantCultureIgnoreCase);
             // When no includes block is found, the source is returned unchanged.
-            if (nLoc < 1)
+            if (nLoc < 0)
                 return src;
 
-            StringBuilder x = new StringBuilder(src.Substring(0, nLoc - 1));
+            StringBuilder x = new StringBuilder(src.Substring(0, nLoc));
 
             src = src.Substring(nLoc);
             nLoc = src.IndexOf("</qvm:includes", StringComparison.InvariantCultureIgnoreCase);
@@ -291,7 +292,7 @@ namespace QuickViewHL7
 
                     try
                     {
-                        XElement ei = XElement.Parse(ies);
+                        XElement ei = ParseQvmBlock(ies);
                         if (ei.HasElements)
                         {
                             foreach (XElement e in ei.Elements())
@@ -375,6 +376,22 @@ namespace QuickViewHL7
 
             return x.ToString();
         
+        }
+
+        /// <summary>
+        /// Parses a qvm block cut out of the macro source. Nothing in the cut-out text declares the
+        /// qvm prefix, so it is declared here; a block that declares xmlns:qvm itself overrides it.
+        /// </summary>
+        private static XElement ParseQvmBlock(string block)
+        {
+            XmlNamespaceManager nsm = new XmlNamespaceManager(new NameTable());
+            nsm.AddNamespace("qvm", "urn:qvm");
+            XmlParserContext context = new XmlParserContext(null, nsm, null, XmlSpace.None);
+
+            // Whitespace is dropped, as XElement.Parse does.
+            XmlReaderSettings settings = new XmlReaderSettings { IgnoreWhitespace = true };
+            using (XmlReader reader = XmlReader.Create(new StringReader(block), settings, context))
+                return XElement.Load(reader);
         }
 
         private bool ParseMacroFile()
