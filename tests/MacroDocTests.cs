@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using QuickViewHL7;
 using Xunit;
 
 namespace QuickViewHL7.Tests
