@@ -69,8 +69,8 @@ namespace QuickViewHL7
 
         public MacroDoc(string docPath)
         {
-            // This constructor does not call InitProperties itself. The defaults come from
-            // ExtractMacroHeader, which runs only when the load succeeds.
+            // The defaults are set first, so a failed load still leaves them in place.
+            InitProperties();
             _sourcePath = docPath;
                    
             if (LoadSource())
@@ -364,8 +364,9 @@ namespace QuickViewHL7
                     {
                         // A parse or read failure drops the rest of the includes, but the source
                         // after the block is still appended below. The result is returned either
-                        // way.
+                        // way, so the failure is kept in MacroStatus for the caller to see.
                         Console.WriteLine(ex.Message);
+                        MacroStatus = "Failed to insert includes; " + ex.Message;
                     }
                 }
             }
