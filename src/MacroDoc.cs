@@ -273,7 +273,7 @@ namespace QuickViewHL7
             if (nLoc < 0)
                 return src;
 
-            StringBuilder x = new StringBuilder(src.Substring(0, nLoc));
+            StringBuilder output = new StringBuilder(src.Substring(0, nLoc));
 
             src = src.Substring(nLoc);
             nLoc = src.IndexOf("</qvm:includes", StringComparison.InvariantCultureIgnoreCase);
@@ -306,16 +306,16 @@ namespace QuickViewHL7
 
                                         // parse the attributes
 
-                                        foreach (XAttribute e2 in e.Attributes())
+                                        foreach (XAttribute attr in e.Attributes())
                                         {
-                                            switch (e2.Name.LocalName.ToLower())
+                                            switch (attr.Name.LocalName.ToLower())
                                             {
                                                 case "name":
-                                                    attrName = e2.Value;
+                                                    attrName = attr.Value;
                                                     break;
 
                                                 case "type":
-                                                    attrType = e2.Value.ToLower();
+                                                    attrType = attr.Value.ToLower();
                                                     break;
                                             }
                                         }
@@ -339,18 +339,18 @@ namespace QuickViewHL7
                                                 // other type, or a missing type, appends the file
                                                 // text as it is.
                                                 if (attrType == "js")
-                                                    x.Append("\n<script type=\"text/javascript\">\n");
+                                                    output.Append("\n<script type=\"text/javascript\">\n");
                                                 else
                                                     if (attrType == "css")
-                                                        x.Append("\n<style type=\"text/css\">\n");
+                                                        output.Append("\n<style type=\"text/css\">\n");
 
-                                                x.Append(innerxml);
+                                                output.Append(innerxml);
 
                                                 if (attrType == "js")
-                                                    x.Append("\n</script>\n");
+                                                    output.Append("\n</script>\n");
                                                 else
                                                     if (attrType == "css")
-                                                        x.Append("\n</style>\n");
+                                                        output.Append("\n</style>\n");
 
                                             }
                                         }
@@ -373,9 +373,9 @@ namespace QuickViewHL7
 
             // append the rest of the source
             if (src.Length > 0)
-                x.Append(src);
+                output.Append(src);
 
-            return x.ToString();
+            return output.ToString();
         
         }
 
